@@ -57,7 +57,7 @@ namespace AdminSesionesMoira
 
             this.serviceHost = new ServiceHost(this);
 
-            this.serviceHost.AddServiceEndpoint(typeof(IServiciosAdministradorSesiones), new NetNamedPipeBinding(), "net.pipe://localhost/AdministradorSesionesMoira");
+            this.serviceHost.AddServiceEndpoint(typeof(IServiciosAdministradorSesiones), new NetNamedPipeBinding() { TransferMode = TransferMode.Streamed }, "net.pipe://localhost/AdministradorSesionesMoira");
 
             this.serviceHost.Open();
 
@@ -373,7 +373,7 @@ namespace AdminSesionesMoira
         {
             var resultado = false;
 
-            using (var canal = new ChannelFactory<IBusquedaInstanciasMoira>(new NetNamedPipeBinding(), new EndpointAddress(@"net.pipe://localhost/Moira" + sesion)))
+            using (var canal = new ChannelFactory<IBusquedaInstanciasMoira>(new NetNamedPipeBinding() { TransferMode = TransferMode.Streamed }, new EndpointAddress(@"net.pipe://localhost/Moira" + sesion)))
             {
                 var busqueda = canal.CreateChannel();
 
