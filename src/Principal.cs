@@ -97,9 +97,9 @@ namespace AdminSesionesMoira
                     { }
                 }
 
-                foreach (var hilo in principal.hilos)
+                for (int i = 0; i < principal.hilos.Count; i++)
                 {
-                    hilo.Join(10000);
+                    principal.hilos[i].Join(10000);
                 }
 
                 Principal.Log("Sesiones temporales de Moira limpiadas.");
