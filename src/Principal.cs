@@ -332,6 +332,11 @@ namespace AdminSesionesMoira
                             {
                                 log("Actualizando plugins de sesión...");
 
+                                foreach (var archivoDll in archivosDllMoved)
+                                {
+                                    archivoDll.CopyTo(Path.Combine(directorioPluginsOriginales, archivoDll.Name), true);
+                                }
+
                                 log("Plugins de sesión actualizados.");
                             }
                         }
