@@ -25,7 +25,7 @@ namespace AdminSesionesMoira
 
                 var rutaArchivoLog = Path.Combine(rutaCarpetaEjecutable, "LogSesiones.txt");
 
-                using (var streamWriter = new StreamWriter(new FileStream(rutaArchivoLog, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None)))
+                using (var streamWriter = new StreamWriter(new FileStream(rutaArchivoLog, FileMode.Create, FileAccess.Write, FileShare.None)))
                 {
                     Console.SetOut(streamWriter);
 

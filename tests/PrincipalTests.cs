@@ -103,12 +103,14 @@ namespace AdminSesionesMoira.Tests
             Directory.CreateDirectory(Path.Combine(sesion, "PluginsTemp"));
             File.WriteAllText(Path.Combine(sesion, "PluginsTemp", "Extra.dll"), "nuevo");
             File.WriteAllText(Path.Combine(RutaPlugins, "Extra.dll"), "viejo");
+            File.WriteAllText(RutaLog, new string('#', 100000));
 
             using (SirveMoira("1", new MoiraDePrueba()))
             {
                 var log = Termina(Inicia("/M " + RutaMoira + " /C " + sesion));
 
                 Assert.Contains("Archivos temporales de sesión eliminados.", log);
+                Assert.DoesNotContain("#", log);
             }
 
             Assert.False(Directory.Exists(sesion));
