@@ -99,7 +99,7 @@ namespace AdminSesionesMoira
 
                 for (int i = 0; i < principal.hilos.Count; i++)
                 {
-                    principal.hilos[i].Join(10000);
+                    principal.hilos[i].Join();
                 }
 
                 Principal.Log("Sesiones temporales de Moira limpiadas.");

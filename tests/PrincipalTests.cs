@@ -157,6 +157,10 @@ namespace AdminSesionesMoira.Tests
 
                 CanalComunicacionInterProcesos.CierraCanal(servicio as ICommunicationObject);
 
+                Thread.Sleep(12000);
+
+                moiraAbierta.Ejecutandose = false;
+
                 var log = Termina(proceso);
 
                 Assert.Contains("Esperando que la instancia de Moira se detenga...", log);
@@ -164,7 +168,7 @@ namespace AdminSesionesMoira.Tests
             }
 
             Assert.False(Directory.Exists(sesionCerrada));
-            Assert.True(Directory.Exists(sesionAbierta));
+            Assert.False(Directory.Exists(sesionAbierta));
         }
 
         [Fact]
