@@ -116,7 +116,7 @@ namespace AdminSesionesMoira
 
         private static string ObtieneNumeroSesion(string rutaCarpetaSesion)
         {
-            return new string(rutaCarpetaSesion.SkipWhile(x => !char.IsDigit(x)).ToArray());
+            return new string(Path.GetFileName(rutaCarpetaSesion.TrimEnd(Path.DirectorySeparatorChar)).SkipWhile(x => !char.IsDigit(x)).TakeWhile(char.IsDigit).ToArray());
         }
 
         private void ValidaArgumentosInicio()

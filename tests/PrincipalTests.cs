@@ -32,7 +32,6 @@ namespace AdminSesionesMoira.Tests
 
         private static readonly string RutaLog = Path.Combine(Path.GetDirectoryName(RutaExe), "LogSesiones.txt");
 
-        // No digit before the session number: it is everything from the path's first digit on.
         private static readonly string Raiz = Path.Combine(Path.GetTempPath(), "PruebasAdministradorSesiones");
 
         private static readonly string RutaMoira = Path.Combine(Raiz, "Moira", "Moira.exe");
@@ -98,7 +97,7 @@ namespace AdminSesionesMoira.Tests
         [Fact]
         public void LimpiezaDeInicioActualizaPluginsYEliminaLaSesion()
         {
-            var sesion = CreaSesion("Sesion1");
+            var sesion = CreaSesion(Path.Combine("Usuario2", "Sesion1.tmp"));
 
             Directory.CreateDirectory(Path.Combine(sesion, "PluginsTemp"));
             File.WriteAllText(Path.Combine(sesion, "PluginsTemp", "Extra.dll"), "nuevo");
