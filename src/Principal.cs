@@ -429,6 +429,13 @@ namespace AdminSesionesMoira
             {
                 Principal.Log("Solicitada limpieza de instancia de Moira ejecutandose.");
 
+                var carpetaSesion = new DirectoryInfo(rutaCarpetaSesion);
+
+                if (!this.argumentosInicio.RutasCarpetasSesionesMoira.Any(x => string.Compare(new DirectoryInfo(x).Parent.FullName, carpetaSesion.Parent.FullName, true) == 0))
+                {
+                    throw new ArgumentException("La ruta de la carpeta de sesión temporal de Moira dada (" + rutaCarpetaSesion + ") no está en la carpeta de las sesiones temporales de Moira.", "rutaCarpetaSesion");
+                }
+
                 this.LimpiaSesionMoiraAsincrono(Principal.ObtieneNumeroSesion(rutaCarpetaSesion), rutaCarpetaSesion);
 
                 Principal.Log("Solicitud de limpieza de instancia de Moira ejecutandose atendida.");

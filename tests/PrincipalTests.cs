@@ -140,6 +140,7 @@ namespace AdminSesionesMoira.Tests
         {
             var sesionAbierta = CreaSesion("Sesion3");
             var sesionCerrada = CreaSesion("Sesion4");
+            var otraCarpeta = Directory.CreateDirectory(Path.Combine(Raiz, "Datos4")).FullName;
             var moiraAbierta = new MoiraDePrueba() { Ejecutandose = true };
 
             using (SirveMoira("3", moiraAbierta))
@@ -156,7 +157,15 @@ namespace AdminSesionesMoira.Tests
 
                 CanalComunicacionInterProcesos.CierraCanal(servicio as ICommunicationObject);
 
-                Thread.Sleep(12000);
+                Thread.Sleep(2000);
+
+                servicio = canal.CreateChannel();
+
+                servicio.LimpiaDatosSesion(otraCarpeta);
+
+                CanalComunicacionInterProcesos.CierraCanal(servicio as ICommunicationObject);
+
+                Thread.Sleep(10000);
 
                 moiraAbierta.Ejecutandose = false;
 
@@ -168,6 +177,7 @@ namespace AdminSesionesMoira.Tests
 
             Assert.False(Directory.Exists(sesionCerrada));
             Assert.False(Directory.Exists(sesionAbierta));
+            Assert.True(Directory.Exists(otraCarpeta));
         }
 
         [Fact]
