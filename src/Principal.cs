@@ -156,7 +156,7 @@ namespace AdminSesionesMoira
 
                     while (rutaDireccionVerificar.Parent != null)
                     {
-                        if (rutaDireccionVerificar.Parent.FullName == rutaDireccionBase.FullName)
+                        if (string.Compare(rutaDireccionVerificar.Parent.FullName, rutaDireccionBase.FullName, true) == 0)
                         {
                             esSubdir = true;
                             break;
