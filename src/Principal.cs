@@ -32,7 +32,10 @@ namespace AdminSesionesMoira
                     ConsoleApplication.RunProgram<ArgumentosInicio>(Inicio);
                 }
             }
-            catch (System.Exception) { }
+            catch (System.Exception excepcion)
+            {
+                Console.Error.WriteLine(excepcion.ToString());
+            }
         }
 
         private ArgumentosInicio argumentosInicio;
