@@ -325,7 +325,7 @@ namespace AdminSesionesMoira
                     {
                         var carpetaTempPlugins = new DirectoryInfo(rutaCarpetaTempPlugins);
 
-                        var archivosDllMoved = carpetaTempPlugins.GetFiles("*.dll", SearchOption.TopDirectoryOnly);
+                        var archivosDll = carpetaTempPlugins.GetFiles("*.dll", SearchOption.TopDirectoryOnly);
 
                         var directorioPluginsOriginales = Path.Combine(Path.GetDirectoryName(this.argumentosInicio.RutaEjecutableMoira), "Plugins");
 
@@ -335,7 +335,7 @@ namespace AdminSesionesMoira
                             {
                                 log("Actualizando plugins de sesión...");
 
-                                foreach (var archivoDll in archivosDllMoved)
+                                foreach (var archivoDll in archivosDll)
                                 {
                                     archivoDll.CopyTo(Path.Combine(directorioPluginsOriginales, archivoDll.Name), true);
                                 }
