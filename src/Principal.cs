@@ -152,20 +152,20 @@ namespace AdminSesionesMoira
 
                 Func<string, string, bool> esSubdirectorio = (rutaBase, rutaVerificar) =>
                 {
-                    var rutaDireccionBase = new DirectoryInfo(rutaBase);
-                    var rutaDireccionVerificar = new DirectoryInfo(rutaVerificar);
+                    var carpetaBase = new DirectoryInfo(rutaBase);
+                    var carpetaVerificar = new DirectoryInfo(rutaVerificar);
 
                     var esSubdir = false;
 
-                    while (rutaDireccionVerificar.Parent != null)
+                    while (carpetaVerificar.Parent != null)
                     {
-                        if (string.Compare(rutaDireccionVerificar.Parent.FullName, rutaDireccionBase.FullName, true) == 0)
+                        if (string.Compare(carpetaVerificar.Parent.FullName, carpetaBase.FullName, true) == 0)
                         {
                             esSubdir = true;
                             break;
                         }
 
-                        rutaDireccionVerificar = rutaDireccionVerificar.Parent;
+                        carpetaVerificar = carpetaVerificar.Parent;
                     }
 
                     return esSubdir;
