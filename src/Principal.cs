@@ -69,7 +69,7 @@ namespace AdminSesionesMoira
 
         private static void Inicio(ArgumentosInicio argumentos)
         {
-            System.Threading.Mutex mutex = new System.Threading.Mutex(true, "AdministradorSesionMoira_3.0.0");
+            var mutex = new Mutex(true, "AdministradorSesionMoira_3.0.0");
 
             if (!mutex.WaitOne(TimeSpan.FromSeconds(2.0), false))
             {
@@ -416,7 +416,7 @@ namespace AdminSesionesMoira
 
             if (!resultado)
             {
-                System.Threading.Thread.Sleep(5000);
+                Thread.Sleep(5000);
             }
 
             return resultado;
