@@ -268,7 +268,7 @@ namespace AdminSesionesMoira
 
                 hilo.IsBackground = true;
 
-                hilos.Add(hilo);
+                this.hilos.Add(hilo);
 
                 hilo.Start();
             }
