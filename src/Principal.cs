@@ -205,15 +205,15 @@ namespace AdminSesionesMoira
         {
             Action<string, bool> escribir = (mensaje, nuevaLinea) =>
             {
-                var margen = sangria + mensaje;
+                var texto = sangria + mensaje;
 
                 if (nuevaLinea)
                 {
-                    Console.WriteLine(margen);
+                    Console.WriteLine(texto);
                 }
                 else
                 {
-                    Console.Write(margen);
+                    Console.Write(texto);
                 }
             };
 
